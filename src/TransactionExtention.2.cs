@@ -1,8 +1,7 @@
-using Alpata.Data;
-using Alpata.Exceptions;
-using Alpata.Model.General;
+using Telvenor.Data;
+using Telvenor.Exceptions;
+using Telvenor.Model.General;
 using Alpha.Tescil.Model.Entities;
-using Alpha.UyeAidat.Model;
 using Alpha.UyeYonetim.Model;
 using Alpha.UyeYonetim.Model.ContextModel;
 using System;
@@ -25,7 +24,7 @@ namespace Alpha.UyeYonetim.Context
             // Every movement copies header fields, so a missing header is rejected before any
             // lookup is made.
             if (masterinfo == null)
-                throw new AlpataException<UyeYonetimErrorCodesModel>(9000);
+                throw new TelvenorException<UyeYonetimErrorCodesModel>(9000);
 
             List<TSqlExec> sqlExecs = new List<TSqlExec>();
             int islemTipiId = Convert.ToInt32(StokHareketTipler.Tescil);
@@ -79,7 +78,7 @@ namespace Alpha.UyeYonetim.Context
                 // The conversion rate is looked up from the unit coded "Ad" to the unit coded "Kg"
                 // for this product. For example, a rate of 2 and a line Miktar of 150 give miktar
                 // 300. If no rate row exists, Miktar is used unchanged.
-                long? donusumDeger = await dbcontext.QueryFirstOrDefaultAsync<long?>("SELECT Deger FROM TblStockBirimDonusum WHERE  StockId = " + tentity.UrunId.ToString() + "AND BirimId = (SELECT        TOP 1 Id   FROM  TblStockBirim  WHERE Kod = 'Ad' ) AND DonusumBirimId = (SELECT TOP 1 Id    FROM  TblStockBirim   WHERE  Kod = 'Kg') ");
+                long? donusumDeger = await dbcontext.QueryFirstOrDefaultAsync<long?>("SELECT Deger FROM TblStockBirimDonusum WHERE  StockId = " + tentity.UrunId.ToString() + " AND BirimId = (SELECT        TOP 1 Id   FROM  TblStockBirim  WHERE Kod = 'Ad' ) AND DonusumBirimId = (SELECT TOP 1 Id    FROM  TblStockBirim   WHERE  Kod = 'Kg') ");
                 // A null rate gives an empty string here, which selects the unconverted quantity.
                 if (string.IsNullOrEmpty(donusumDeger.ToString()))
                     miktar = tentity.Miktar;
@@ -185,7 +184,7 @@ namespace Alpha.UyeYonetim.Context
                     // 9001 even on the first component.
                     TescilTipTanim tescilTip = await dbcontext.FirstAsync<TescilTipTanim>(new { Id = masterinfo.TescilTipId });
                     if (tescilTip == null)
-                        throw new AlpataException<UyeYonetimErrorCodesModel>(9001);
+                        throw new TelvenorException<UyeYonetimErrorCodesModel>(9001);
 
                     BBSStockHareket hareket = new BBSStockHareket
                     {
@@ -238,7 +237,7 @@ namespace Alpha.UyeYonetim.Context
                     // A missing registration type is an error only when an existing movement has
                     // to be updated. With no movement and no type, no entry movement is written.
                     if (girisHareket != null && tescilTip == null)
-                        throw new AlpataException<UyeYonetimErrorCodesModel>(9001);
+                        throw new TelvenorException<UyeYonetimErrorCodesModel>(9001);
 
                     if (tescilTip != null)
                     {
@@ -291,7 +290,7 @@ namespace Alpha.UyeYonetim.Context
                 // The same rule applies to the exit movement: it throws only if an existing exit
                 // must be updated, and it is skipped when nothing exists and the type is missing.
                 if (cikisHareket != null && cikisTescilTip == null)
-                    throw new AlpataException<UyeYonetimErrorCodesModel>(9001);
+                    throw new TelvenorException<UyeYonetimErrorCodesModel>(9001);
 
                 if (cikisTescilTip != null)
                 {
@@ -422,7 +421,7 @@ namespace Alpha.UyeYonetim.Context
                 // On the insert path the registration type is mandatory, because the exit movement
                 // is always written.
                 if (tescilTip == null)
-                    throw new AlpataException<UyeYonetimErrorCodesModel>(9001);
+                    throw new TelvenorException<UyeYonetimErrorCodesModel>(9001);
 
                 IEnumerable<Bilesen> bilesenler = await dbcontext.Listele<Bilesen>(BilesenSorgusu(tentity.UrunId), null);
                 foreach (Bilesen bilesen in bilesenler)

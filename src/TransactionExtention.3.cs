@@ -1,7 +1,6 @@
 using Telvenor.Data;
 using Telvenor.Exceptions;
 using Telvenor.Model.General;
-using Alpha.Tescil.Model.Context;
 using Alpha.Tescil.Model.Entities;
 using Alpha.UyeYonetim.Model;
 using Alpha.UyeYonetim.Model.ContextModel;

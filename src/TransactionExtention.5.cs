@@ -1,10 +1,7 @@
 using Telvenor.Data;
 using Telvenor.Exceptions;
 using Telvenor.Model.General;
-using Alpha.Tescil.Model;
 using Alpha.Tescil.Model.Entities;
-using Alpha.Tescil.Model.Helpers;
-using Alpha.UyeAidat.Model;
 using Alpha.UyeYonetim.Model;
 using Alpha.UyeYonetim.Model.ContextModel;
 using Dapper;
@@ -185,7 +182,7 @@ public static partial class TransactionExtention
         }
 
         //soh
-        var soh = bBSUyeHareketGetir(tentity, Tipler.Soh, tentity.ToplamSoh);
+        var soh = await bBSUyeHareketKontrol(tentity, Tipler.Soh, tentity.ToplamSoh, dbcontext);
         if (soh.Id != 0 && tentity.ToplamSoh != 0)
         {
             soh.SetTokenForUpdate(tokenInfo);
@@ -198,7 +195,7 @@ public static partial class TransactionExtention
         }
 
         //Gecikme Amme
-        var gecAmme = bBSUyeHareketGetir(tentity, Tipler.GecPrimAmmePayi, tentity.TopGecAmme);
+        var gecAmme = await bBSUyeHareketKontrol(tentity, Tipler.GecPrimAmmePayi, tentity.TopGecAmme, dbcontext);
         if (gecAmme.Id != 0 && tentity.TopGecAmme != 0)
         {
             gecAmme.SetTokenForUpdate(tokenInfo);

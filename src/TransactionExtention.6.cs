@@ -110,21 +110,21 @@ namespace Alpha.UyeYonetim.Context
                 execs.Add(new TSqlExec() { Command = DatabaseCommandHelper.TakeDeleteCommand(tescilGecikme), Item = (IModelCoreBase)tescilGecikme });
             }
 
-            // This result comes from bBSUyeHareketGetir, which is not given the context. A delete
-            // is issued only when the returned entry carries a non-zero Id.
-            var stopaj = bBSUyeHareketGetir(tentity, Tipler.STOPAJ, tentity.TopStopaj);
+            // These also come from bBSUyeHareketKontrol, so each carries the Id of its stored
+            // entry; a delete is issued only when the returned entry carries a non-zero Id.
+            var stopaj = await bBSUyeHareketKontrol(tentity, Tipler.STOPAJ, tentity.TopStopaj, dbcontext);
             if (stopaj.Id != 0)
             {
                 stopaj.SetTokenForDelete(tokenInfo);
                 execs.Add(new TSqlExec() { Command = DatabaseCommandHelper.TakeDeleteCommand(stopaj), Item = (IModelCoreBase)stopaj });
             }
-            var soh = bBSUyeHareketGetir(tentity, Tipler.SOH, tentity.ToplamSoh);
+            var soh = await bBSUyeHareketKontrol(tentity, Tipler.SOH, tentity.ToplamSoh, dbcontext);
             if (soh.Id != 0)
             {
                 soh.SetTokenForDelete(tokenInfo);
                 execs.Add(new TSqlExec() { Command = DatabaseCommandHelper.TakeDeleteCommand(soh), Item = (IModelCoreBase)soh });
             }
-            var tescilAmme = bBSUyeHareketGetir(tentity, Tipler.TESCIL_AMME_GECIKME, tentity.TopGecAmme);
+            var tescilAmme = await bBSUyeHareketKontrol(tentity, Tipler.TESCIL_AMME_GECIKME, tentity.TopGecAmme, dbcontext);
             if (tescilAmme.Id != 0)
             {
                 tescilAmme.SetTokenForDelete(tokenInfo);

@@ -37,7 +37,7 @@ namespace Alpha.UyeYonetim.Context
         {
             return new List<TSqlExec>
             {
-                await bBSUyeHareketKontrol(tentity, Model.ContextModel.Tipler.bsUyeTescilTip, tentity.Uyelik,dbcontext)
+                await (await bBSUyeHareketKontrol(tentity, Model.ContextModel.Tipler.bsUyeTescilTip, tentity.Uyelik,dbcontext)).update()
             };
         }
 
@@ -332,26 +332,22 @@ namespace Alpha.UyeYonetim.Context
 
         #region UyeAidat
 
-        /// <summary>
-        /// Always returns an empty list, so fee accruals add no movements on create, update or
-        /// delete.
-        /// </summary>
         public static async Task<List<TSqlExec>> UyeAidatOlustur<Tentity>(this Tentity tentity, TokenInfo tokenInfo, TSqlContext dbcontext)
             where Tentity : UyeAidat.Model.Entities.UyeAidatTahakkuk
         {
-            return await Task.Run(() => new List<TSqlExec>());
+            return await dbcontext.GetInsertCommand(tentity, tokenInfo);
         }
 
         public static async Task<List<TSqlExec>> UyeAidatGuncelle<Tentity>(this Tentity tentity, TokenInfo tokenInfo, TSqlContext dbcontext)
             where Tentity : UyeAidat.Model.Entities.UyeAidatTahakkuk
         {
-            return await Task.Run(() => new List<TSqlExec>());
+            return await dbcontext.GetUpdateCommand(tentity, tokenInfo);
         }
 
         public static async Task<List<TSqlExec>> UyeAidatSil<Tentity>(this Tentity tentity, TokenInfo tokenInfo, TSqlContext dbcontext)
             where Tentity : UyeAidat.Model.Entities.UyeAidatTahakkuk
         {
-            return await Task.Run(() => new List<TSqlExec>());
+            return await dbcontext.GetDeleteCommand(tentity, tokenInfo);
         }
 
         #endregion

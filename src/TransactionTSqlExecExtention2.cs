@@ -1,6 +1,6 @@
-using Alpata.Data;
-using Alpata.Exceptions;
-using Alpata.Model.General;
+using Telvenor.Data;
+using Telvenor.Exceptions;
+using Telvenor.Model.General;
 using Alpha.UyeAidat.Model.Entities;
 using Alpha.UyeAidat.Model.ViewModel;
 using Alpha.UyeYonetim.Model.Entities;

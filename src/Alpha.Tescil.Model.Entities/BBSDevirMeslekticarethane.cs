@@ -1,0 +1,18 @@
+using Telvenor.Model.General;
+
+namespace Alpha.Tescil.Model.Entities
+{
+    /// <summary>A trade house row of a transfer.</summary>
+    public class BBSDevirMeslekticarethane : IModelCoreBase
+    {
+        public long Id { get; set; }
+        public long BBSDevirMeslekticarethaneId { get; set; }
+        public long StockId { get; set; }
+        public long? SicilId { get; set; }
+        public double Miktar { get; set; }
+        public string EkleyenKullanici { get; set; }
+        public DateTime? EklemeTarihi { get; set; }
+        public string GuncelleyenKullanici { get; set; }
+        public DateTime? GuncellemeTarihi { get; set; }
+    }
+}
