@@ -178,7 +178,7 @@ WHERE dbo.TblStockBilesenTanim.UstStockId = {tentity.UrunId}  AND dbo.TblStockBi
 
 				// The member debit entry is rebuilt from the withholding amount, and the stored Id
 				// is set after the token. Without a match, no debit delete is added.
-				BBSUyeHareket bbsUyeHareket = await dbcontext.FirstAsync<BBSUyeHareket>(new { IslemDetayId = tentity.Id, IslemTipiId = Convert.ToInt32(Tipler.Borclandirma) });
+				BBSUyeHareket bbsUyeHareket = await dbcontext.FirstAsync<BBSUyeHareket>(new { IslemId = tentity.Id, IslemTipiId = Convert.ToInt32(Tipler.Borclandirma) });
 				if (bbsUyeHareket != null)
 				{
 					BBSUyeHareket bbsUyeHareket2 = TransactionExtention.bBSUyeHareketGetirStopaj(masterinfo, Tipler.Borclandirma, tentity.Stopaj, tentity.FatMusTarih, tentity.Id, 0L);
