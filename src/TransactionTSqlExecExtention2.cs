@@ -128,10 +128,10 @@ namespace Alpha.UyeYonetim.Context
                     ucret = dereceUcretList.FirstOrDefault(
                         f => f.DereceId == item.DereceId && f.TahakkukTipId == model.TahakkukTipId);
 
-                    // With no fee the type loop is skipped, so this member adds no line to the
-                    // returned messages.
+                    // With no fee the type loop is skipped, and this member's line carries the
+                    // missing-fee message.
                     if (ucret == null)
-                        mesaj += " Tanımlı Ücret Bulunamadı";
+                        mesajList.Add(mesaj += " Tanımlı Ücret Bulunamadı");
                 }
 
                 if (ucret != null)
@@ -445,6 +445,9 @@ namespace Alpha.UyeYonetim.Context
                         }
                         if (ucret != null)
                         {
+                            // The amount is prorated on a copy, so the shared fee stays whole for
+                            // the next member.
+                            ucret = new UyeAidatDereceUcret { Ucret = ucret.Ucret };
                             // Example with fee 1200 and date 10 March: monthly 200, and 6 − 3 = 3
                             // months give 600. The daily share is 600 / 30 = 20, and 30 − 10 = 20
                             // days give 400. Amount: 1000.
@@ -492,7 +495,7 @@ namespace Alpha.UyeYonetim.Context
                             }
 
                             // Math.Round sends midpoints to the even digit by default. The rounded
-                            // value is written back into the fee object itself.
+                            // value is written back into this member's copy of the fee.
                             ucret.Ucret = Math.Round(ucret.Ucret,2);
                             mesaj += $" Ücret : {ucret.Ucret} ";
 
@@ -673,6 +676,9 @@ namespace Alpha.UyeYonetim.Context
                         }
                         if (ucret != null)
                         {
+                            // The amount is prorated on a copy, so the shared fee stays whole for
+                            // the next member.
+                            ucret = new UyeAidatDereceUcret { Ucret = ucret.Ucret };
 
                             // Example with fee 1200 and date 10 March: 6 − 3 + 1 = 4 months at 200
                             // give 800.
@@ -880,6 +886,9 @@ namespace Alpha.UyeYonetim.Context
                         }
                         if (ucret != null)
                         {
+                            // The amount is prorated on a copy, so the shared fee stays whole for
+                            // the next member.
+                            ucret = new UyeAidatDereceUcret { Ucret = ucret.Ucret };
                             // Example with fee 1200 and date 10 March: 3 months give 600. The
                             // daily share is 200 / 30 ≈ 6.67, and 20 days add ≈ 133.33. Amount:
                             // 733.33 after rounding.
@@ -1161,6 +1170,7 @@ namespace Alpha.UyeYonetim.Context
                                                  TahakkukTarihi=uyeAidatTahakkuk.TahakkukTarihi,
                                                   TahakkukAciklama=uyeAidatTahakkuk.TahakkukAciklama,
                                                   TahakkukTipId=model.TahakkukTipId,
+                                                  Yil = uyeAidatTahakkuk.Yil, GecikmeTutari = uyeAidatTahakkuk.GecikmeTutari, OdemeTutari = uyeAidatTahakkuk.OdemeTutari,
                                                   TahakkukTur=1,
                                                   ParcalanmaTarihi=uyeAidatTahakkuk.TahakkukTarihi
                                         };
@@ -1423,6 +1433,7 @@ namespace Alpha.UyeYonetim.Context
                                                 TahakkukTarihi = uyeAidatTahakkuk.TahakkukTarihi,
                                                 TahakkukAciklama = uyeAidatTahakkuk.TahakkukAciklama,
                                                 TahakkukTipId = model.TahakkukTipId,
+                                                Yil = uyeAidatTahakkuk.Yil, GecikmeTutari = uyeAidatTahakkuk.GecikmeTutari, OdemeTutari = uyeAidatTahakkuk.OdemeTutari,
                                                 TahakkukTur = 1,
                                                 ParcalanmaTarihi = uyeAidatTahakkuk.TahakkukTarihi
                                         };
