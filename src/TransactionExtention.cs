@@ -512,12 +512,12 @@ namespace Alpha.UyeYonetim.Context
             switch (tentity.BBSTescilDurumlari.DevirVarmi)
             {
                 case (int)General.ParamEvet:
-                    // Stock component movements are marked Hesap false and added as they come from
-                    // stokBilesen.
+                    // Stock component movements are marked Hesap false and added, or updated where
+                    // stored, as they come from stokBilesen.
                     tentity.stokBilesen().ForEach(x =>
                     {
                         ((BBSStockHareket)x.ModelInfo).Hesap = false;
-                        stokHareketleri.Add(x);
+                        stokHareketleri.Add(x.addOrUpdatetsql(dbcontext).Result);
                     });
 
                     foreach (var item in tentity.BBSDevirBilesens)
@@ -572,7 +572,7 @@ namespace Alpha.UyeYonetim.Context
                         foreach (var item in tentity.BBSDevirIsverenLers)
                             stokHareketleri.Add(await _deleteDevirHareket(tentity: (BBSDevirIsverenLer)item, externalid: item.Id, tip: Model.ContextModel.Tipler.bsStokDevirTip, dbcontext: dbcontext));
 
-                        foreach (var item in tentity.BBSDevirMeslekTicarethanes)
+                        foreach (var item in tentity.BBSDevirMeslekTicarethane)
                             stokHareketleri.Add(await _deleteDevirHareket(tentity: (BBSDevirMeslekticarethane)item, externalid: item.Id, tip: Model.ContextModel.Tipler.bsStokMeslektmuDevir, dbcontext: dbcontext));
 
                         // Component service movements are found through IslemDetayId equal to the
@@ -610,7 +610,7 @@ namespace Alpha.UyeYonetim.Context
             foreach (var item in tentity.BBSDevirIsverenLers)
                 stokHareketleri.Add((await _deleteDevirHareket(item, item.Id, Model.ContextModel.Tipler.bsStokDevirTip, dbcontext)));
 
-            foreach (var item in tentity.BBSDevirMeslekTicarethanes)
+            foreach (var item in tentity.BBSDevirMeslekTicarethane)
                 stokHareketleri.Add((await _deleteDevirHareket(item, item.Id, Model.ContextModel.Tipler.bsStokMeslektmuDevir, dbcontext)));
 
             // These are the same service movements that the update path removes when the transfer
