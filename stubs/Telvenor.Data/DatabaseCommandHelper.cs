@@ -24,7 +24,7 @@ namespace Telvenor.Data
         public static string TakeDeleteCommand(this IModelCoreBase entity) => $"DELETE FROM {TableName(entity.GetType())} WHERE Id = @Id";
 
         /// <summary>Tbl + the name of the type, or of the entity type it derives from.</summary>
-        public static string TableName(Type type)
+        internal static string TableName(Type type)
         {
             while (type.BaseType != null && type.BaseType != typeof(object) && type.BaseType != typeof(ValueType))
                 type = type.BaseType;
@@ -32,7 +32,7 @@ namespace Telvenor.Data
         }
 
         /// <summary>The column properties: value types and strings that can be written.</summary>
-        public static IEnumerable<PropertyInfo> ColumnProperties(Type type) => type
+        internal static IEnumerable<PropertyInfo> ColumnProperties(Type type) => type
             .GetProperties(BindingFlags.Public | BindingFlags.Instance)
             .Where(x => x.CanRead && x.CanWrite && x.GetIndexParameters().Length == 0
                         && (x.PropertyType.IsValueType || x.PropertyType == typeof(string)));

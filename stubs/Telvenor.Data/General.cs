@@ -35,13 +35,11 @@ namespace Telvenor.Exceptions
     public class TelvenorException<TCodes> : Exception
     {
         public int Code { get; }
-        public object[] Args { get; }
 
         public TelvenorException(int code, params object[] args)
-            : base(typeof(TCodes).Name + " " + code)
+            : base(typeof(TCodes).Name + " " + code + (args.Length == 0 ? "" : ": " + string.Join(", ", args)))
         {
             Code = code;
-            Args = args;
         }
     }
 }

@@ -126,7 +126,7 @@ namespace Telvenor.Data
         /// The SQL Server dialect that the callers use, in SQLite: dbo. prefixes, TOP n, ISNULL(,
         /// LEN( and string concatenation with + after a literal.
         /// </summary>
-        public static string ToSqlite(string sql)
+        static string ToSqlite(string sql)
         {
             sql = sql.Replace("dbo.", "");
             sql = Regex.Replace(sql, @"\bISNULL\(", "IFNULL(", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
