@@ -383,10 +383,11 @@ namespace Alpha.UyeYonetim.Context
                 {
                     // This lookup ignores the type and only decides whether the member is
                     // processed at all. The installment fee is looked up again on each pass.
+                    // With no fee, this member's line carries the missing-fee message.
                     ucret = dereceUcretList.FirstOrDefault(f => f.DereceId == item.DereceId);
 
                     if (ucret == null)
-                        mesaj += " Tanımlı Ücret Bulunamadı";
+                        mesajList.Add(mesaj += " Tanımlı Ücret Bulunamadı");
                 }
 
                 if (ucret != null)
@@ -1228,8 +1229,9 @@ namespace Alpha.UyeYonetim.Context
                                        "select * from TblUyeAidatTahakkuk where SicilId = @SicilId and Yil = @Yil and TahakkukTipId = @TahakkukTipId",
                                        new { SicilId = item.Id, model.Yil, model.TahakkukTipId });
 
-                        // Only an existing Taksit2 is shortened; a missing one is not created.
-                        if (uyeAidatTahakkuk != null)
+                        // Only an existing Taksit2 with a fee is shortened; a missing one is not
+                        // created, and one with no fee stays as stored.
+                        if (uyeAidatTahakkuk != null && ucret != null)
                         {
 
                             double aylikUcret = ucret.Ucret / 6;
@@ -1489,8 +1491,9 @@ namespace Alpha.UyeYonetim.Context
                                        "select * from TblUyeAidatTahakkuk where SicilId = @SicilId and Yil = @Yil and TahakkukTipId = @TahakkukTipId",
                                        new { SicilId = item.Id, model.Yil, model.TahakkukTipId });
 
-                        // Only an existing Taksit2 is shortened; a missing one is not created.
-                        if (uyeAidatTahakkuk != null)
+                        // Only an existing Taksit2 with a fee is shortened; a missing one is not
+                        // created, and one with no fee stays as stored.
+                        if (uyeAidatTahakkuk != null && ucret != null)
                         {
 
                             double aylikUcret = ucret.Ucret / 6;

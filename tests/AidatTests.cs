@@ -118,13 +118,14 @@ namespace Alpha.UyeYonetim.Context.Tests
         {
             using var db = new Veritabani();
             var (derece, t1, t2) = Tanimlar(db);
-            long u1 = Uye(db, "001", derece), u2 = Uye(db, "002", derece);
+            long u1 = Uye(db, "001", derece), u2 = Uye(db, "002", derece), u3 = Uye(db, "003", null);
 
-            var mesajlar = await new TahakkukTopluOlusturDto { SicilNoList = Secili(u1, u2), Yil = 2024,
+            var mesajlar = await new TahakkukTopluOlusturDto { SicilNoList = Secili(u1, u2, u3), Yil = 2024,
                 TahakkukTarihi = new DateTime(2024, 3, 10) }.ParcaliInsertTSqlExec(db.Token, db.Context);
 
-            Assert.Equal(4, mesajlar.Count);
+            Assert.Equal(5, mesajlar.Count);
             Assert.Equal("001 - Firma 001  Derece : A Ücret : 1000  Eklendi. Ücret : 1200  Eklendi.", mesajlar[1]);
+            Assert.Equal("003 - Firma 003  Tanımlı Derece Bulunamadı Tanımlı Ücret Bulunamadı", mesajlar[4]);
             var satirlar = Tahakkuklar(db);
             Assert.Equal(new[] { (u1, t1, 1000d, "00000001"), (u1, t2, 1200d, "00000002"), (u2, t1, 1000d, "00000003"), (u2, t2, 1200d, "00000004") },
                 satirlar.Select(x => (x.SicilId, x.TahakkukTipId.Value, x.TahakkukTutari.Value, x.TahakkukNo)));
@@ -162,14 +163,18 @@ namespace Alpha.UyeYonetim.Context.Tests
             var (derece, t1, t2) = Tanimlar(db);
             long uye = Uye(db, "001", derece);
             long id1 = Tahakkuk(db, uye, t1, 1200), id2 = Tahakkuk(db, uye, t2, 1200);
-            var model = new TahakkukTopluOlusturDto { SicilNoList = Secili(uye), Yil = 2024, TahakkukTarihi = new DateTime(2024, 9, 15) };
+            // A member whose grade has no Taksit2 fee: its stored Taksit2 stays as it is.
+            long dereceB = db.Ekle("TblUyeDereceTanim", new { Adi = "B" });
+            db.Ekle("TblUyeAidatDereceUcret", new { DereceId = dereceB, TahakkukTipId = t1, Ucret = 800d });
+            long uyeB = Uye(db, "002", dereceB), id3 = Tahakkuk(db, uyeB, t2, 900);
+            var model = new TahakkukTopluOlusturDto { SicilNoList = Secili(uye, uyeB), Yil = 2024, TahakkukTarihi = new DateTime(2024, 9, 15) };
 
             await db.Calistir(izmir ? await model.FaaldenAskiyaDonusTSqlExecIzmir(db.Token, db.Context) : await model.FaaldenAskiyaDonusTSqlExec(db.Token, db.Context));
 
             var satirlar = Tahakkuklar(db);
-            Assert.Equal(new[] { (id1, 1200d, 2024), (id2, 600d, 2024) }, satirlar.Select(x => (x.Id, x.TahakkukTutari.Value, x.Yil)));
+            Assert.Equal(new[] { (id1, 1200d, 2024), (id2, 600d, 2024), (id3, 900d, 2024) }, satirlar.Select(x => (x.Id, x.TahakkukTutari.Value, x.Yil)));
             Assert.Equal(new DateTime(2024, 3, 31), satirlar[1].ParcalanmaTarihi);
-            Assert.Equal(new[] { (id1, 5, 1200d), (id2, 5, 600d) }, Hareketler(db));
+            Assert.Equal(new[] { (id1, 5, 1200d), (id2, 5, 600d), (id3, 5, 900d) }, Hareketler(db));
         }
 
         [Fact]

@@ -117,11 +117,17 @@ namespace Alpha.UyeYonetim.Context.Tests
             var beyanname = Beyanname(Detay());
             await db.Calistir(await beyanname.Insert(db.Token, db.Context));
             beyanname.Id = db.Say("SELECT Id FROM TblTescilBeyanname");
+            // Another declaration's line whose Id equals this declaration's Id, with its withholding.
+            var digerSatir = Detay();
+            digerSatir.Id = beyanname.Id;
+            await db.Calistir(await Beyanname(digerSatir).Insert(db.Token, db.Context));
+            db.Ekle("TblBBSUyeHareket", new { IslemId = beyanname.Id, IslemTipiId = (int)Tipler.Stopaj, Tutar = 9d });
 
             await db.Calistir(await beyanname.Delete(db.Token, db.Context));
 
-            Assert.Equal(0, db.Say("SELECT COUNT(*) FROM TblTescilBeyanname"));
-            Assert.Equal(0, db.Say("SELECT COUNT(*) FROM TblBBSUyeHareket"));
+            Assert.Equal(1, db.Say("SELECT COUNT(*) FROM TblTescilBeyanname"));
+            Assert.Equal(0, db.Say("SELECT COUNT(*) FROM TblBBSUyeHareket WHERE IslemId = @Id AND IslemTipiId <> @tip", new { beyanname.Id, tip = (int)Tipler.Stopaj }));
+            Assert.Equal(9d, db.Say("SELECT Tutar FROM TblBBSUyeHareket WHERE IslemId = @Id AND IslemTipiId = @tip", new { beyanname.Id, tip = (int)Tipler.Stopaj }));
         }
     }
 }

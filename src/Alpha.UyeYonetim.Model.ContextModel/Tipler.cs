@@ -18,9 +18,8 @@ namespace Alpha.UyeYonetim.Model.ContextModel
         LISAN_AIDAT = UyeAidatTahakkuk,
         UyeAidatTahakkukGecikme = 6,
         LISANS_AIDAT_GEC = UyeAidatTahakkukGecikme,
-        STOPAJ = 7,
-        Stopaj = STOPAJ,
-        Borclandirma = STOPAJ,
+        Stopaj = 7,
+        Borclandirma = Stopaj,
         Borclandirma2 = 8,
         TUGAK = 9,
         TESKON = 10,
@@ -34,6 +33,8 @@ namespace Alpha.UyeYonetim.Model.ContextModel
         bsStokFizikiDevir = 18,
         bsStokOdunclukDevir = 19,
         bsStokIsciGercekDevir = 20,
-        bsStokMeslektmuDevir = 21
+        bsStokMeslektmuDevir = 21,
+        // The declaration's own withholding total, apart from a line's Stopaj.
+        STOPAJ = 22
     }
 }
