@@ -353,7 +353,7 @@ namespace Alpha.UyeYonetim.Context
                         long? sicilId = await StopajSicilIdGetir();
 
                         BBSUyeHareket stopaj = TransactionExtention.bBSUyeHareketGetirStopaj(masterinfo, Tipler.Stopaj, stopajTutar, tentity.FatMusTarih, tentity.Id, sicilId);
-                        TokenExtentions.SetTokenForInsert(stopaj, tokenInfo);
+                        TokenExtentions.SetTokenForUpdate(stopaj, tokenInfo);
                         stopaj.Id = uyeHareket.Id;
                         sqlExecs.Add(new TSqlExec
                         {
@@ -371,7 +371,7 @@ namespace Alpha.UyeYonetim.Context
                             long? sicilId = await StopajSicilIdGetir();
 
                             BBSUyeHareket stopaj = TransactionExtention.bBSUyeHareketGetirStopaj(masterinfo, Tipler.Stopaj, tentity.Stopaj, tentity.FatMusTarih, tentity.Id, sicilId);
-                            TokenExtentions.SetTokenForInsert(stopaj, tokenInfo);
+                            TokenExtentions.SetTokenForUpdate(stopaj, tokenInfo);
                             stopaj.Id = uyeHareket.Id;
                             sqlExecs.Add(new TSqlExec
                             {

@@ -251,11 +251,11 @@ WHERE dbo.TblStockBilesenTanim.UstStockId = {tentity.UrunId}  AND dbo.TblStockBi
 
 				bbsUyeHareket3.SetTokenForDelete(tokenInfo);
 
-				// Both debit objects get the same stored Id. That gives two delete commands for
-				// one row, the second built from Borclandirma2 values.
+				// Each debit object gets the Id of its own stored entry; a missing Borclandirma2
+				// entry leaves Id 0, whose delete removes nothing.
 				bbsUyeHareket2.Id = bbsUyeHareket.Id;
 
-                bbsUyeHareket3.Id = bbsUyeHareket.Id;
+                bbsUyeHareket3.Id = (await dbcontext.FirstAsync<BBSUyeHareket>(new { IslemDetayId = tentity.Id, IslemTipiId = Convert.ToInt32(Tipler.Borclandirma2) }))?.Id ?? 0;
 
                 transactions.Add(new TSqlExec()
 				{

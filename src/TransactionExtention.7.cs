@@ -88,8 +88,9 @@ namespace Alpha.UyeYonetim.Context
 
         /// <summary>
         /// Builds the commands for a changed accrual: the accrual update, then for each ledger type
-        /// either an update of the existing row or an insert when none is found. Lookups run now,
-        /// before any command in the list executes.
+        /// either an update of the existing row or an insert when none is found; a late-fee row
+        /// whose fee is now zero is deleted. Lookups run now, before any command in the list
+        /// executes.
         /// </summary>
         public static async Task<List<TSqlExec>> GetUpdateCommand<Tentity>(this TSqlContext dbcontext, Tentity tentity, TokenInfo tokenInfo) where Tentity : UyeAidatTahakkuk
         {
@@ -167,9 +168,8 @@ namespace Alpha.UyeYonetim.Context
                 var sqlExecData = await dbcontext.FirstAsync<Model.ContextModel.BBSUyeHareket>(new { IslemId = tentity.Id, IslemTipiId = System.Convert.ToInt32(Model.ContextModel.Tipler.UyeAidatTahakkukGecikme) });
                 if (sqlExecData is not null)
                 {
-                    // If a late-fee row exists but the fee is now null or zero, no command is
-                    // added, so the existing ledger row keeps its old amount rather than being
-                    // removed.
+                    // If a late-fee row exists but the fee is now null or zero, the row is
+                    // removed, so the ledger keeps no stale late-fee debit.
                     if (tentity.GecikmeTutari is not null && tentity.GecikmeTutari != 0)
                     {
                         var hareket = new Model.ContextModel.BBSUyeHareket()
@@ -191,6 +191,11 @@ namespace Alpha.UyeYonetim.Context
                             Command = hareket.TakeUpdateCommand(),
                             Item = hareket
                         });
+                    }
+                    else
+                    {
+                        sqlExecData.SetTokenForDelete(tokenInfo);
+                        result.Add(new TSqlExec() { Command = sqlExecData.TakeDeleteCommand(), Item = sqlExecData });
                     }
                 }
                 else

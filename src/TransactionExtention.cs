@@ -530,7 +530,7 @@ namespace Alpha.UyeYonetim.Context
                         stokHareketleri.Add(await (await tentity.BBSDevirIsciGercek.ToList().FirstOrDefault(x => x.BBSDevirIsciGercekId == item.Id).stokHareket(item.Id).addOrUpdatetsql(dbcontext)).addOrUpdatetsql(dbcontext));
 
                     foreach (var item in tentity.BBSDevirIsverenLers)
-                        stokHareketleri.Add(await (await new BBSStockHareket() { StockId = item.StockId, StokSicilId = item.SicilId, UyeSicilId = tentity.YeniSicilID, IslemId = item.Id, Miktar = item.Miktar, Tip = "B", IslemTipiId = (int)Model.ContextModel.Tipler.bsStokDevirTip, Hesap = false }.addOrUpdatetsql(dbcontext)).addOrUpdatetsql(dbcontext));
+                        stokHareketleri.Add(await (await new BBSStockHareket() { StockId = item.StockId, StokSicilId = item.SicilId, UyeSicilId = tentity.YeniSicilID, IslemId = item.Id, Miktar = item.Miktar, Tip = "B", IslemTipiId = (int)Model.ContextModel.Tipler.bsStokDevirTip, Hesap = false, Tarih = tentity.TescilTarihi }.addOrUpdatetsql(dbcontext)).addOrUpdatetsql(dbcontext));
 
                     foreach (var item in tentity.BBSDevirMeslekTicarethanes)
                         stokHareketleri.Add(await (await tentity.BBSDevirMeslekTicarethane.ToList().FirstOrDefault(x => x.BBSDevirMeslekticarethaneId == item.Id).stokHareket(item.Id, (int)Model.ContextModel.StockTip.tmu).addOrUpdatetsql(dbcontext)).addOrUpdatetsql(dbcontext));

@@ -73,8 +73,7 @@ namespace Alpha.UyeYonetim.Context
             }
             // TahakkukNo is text, so ordering descending gives the numeric maximum only while all
             // stored numbers share the same zero-padded eight-digit width. The number is read
-            // once, before the loop, so every accrual built in this call carries the same
-            // TahakkukNo.
+            // once, before the loop, and each accrual built in this call takes the next one.
             string tahakkukNo = await dbcontext.QueryFirstOrDefaultAsync<string>("select TahakkukNo from TblUyeAidatTahakkuk order by TahakkukNo desc");
             int tahakkukNoInt = 0;
 
@@ -146,7 +145,7 @@ namespace Alpha.UyeYonetim.Context
                         // An accrual is identified by member, year and type. An existing row
                         // blocks the insert whatever its amount or payment state.
                         var uyeAidatTahakkuk = await dbcontext.QueryFirstOrDefaultAsync<UyeAidatTahakkuk>(
-                            "select * from TblUyeAidatTahakkuk where SicilId = @SicilId and Yil = @Yil and TahakkukTipId = @TahakkukTipId",
+                            "select * from TblUyeAidatTahakkuk where SicilId = @SicilId and Yil = @Yil and ISNULL(TahakkukTipId, 0) = @TahakkukTipId",
                             new { SicilId = item.Id, model.Yil, TahakkukTipId = tahakkukTipTarih.TahakkukTipId });
 
 
@@ -180,6 +179,7 @@ namespace Alpha.UyeYonetim.Context
                             // after the member loop.
                             var kayit = await modelItem.UyeAidatOlustur(tokenInfo, dbcontext);
                             sqlExec.AddRange(kayit);
+                            tahakkukNo = (Int32.Parse(tahakkukNo) + 1).ToString().PadLeft(8, '0');
                         }
                         // mesaj is not reset per type, so each added line also carries the text of
                         // earlier types for the same member.
@@ -290,7 +290,7 @@ namespace Alpha.UyeYonetim.Context
                             mesaj += " TahakkukTip : " + tahakkukTipTarih.TahakkukTip + " ";
 
                         var uyeAidatTahakkuk = await dbcontext.QueryFirstOrDefaultAsync<UyeAidatTahakkuk>(
-                            "select * from TblUyeAidatTahakkuk where SicilId = @SicilId and Yil = @Yil and TahakkukTipId = @TahakkukTipId",
+                            "select * from TblUyeAidatTahakkuk where SicilId = @SicilId and Yil = @Yil and ISNULL(TahakkukTipId, 0) = @TahakkukTipId",
                             new { SicilId = item.Id, model.Yil, TahakkukTipId = tahakkukTipTarih.TahakkukTipId });
 
 
@@ -317,6 +317,7 @@ namespace Alpha.UyeYonetim.Context
 
                             var kayit = await modelItem.UyeAidatOlustur(tokenInfo, dbcontext);
                             sqlExec.AddRange(kayit);
+                            tahakkukNo = (Int32.Parse(tahakkukNo) + 1).ToString().PadLeft(8, '0');
                         }
                         mesajList.Add(mesaj);
 
@@ -450,14 +451,14 @@ namespace Alpha.UyeYonetim.Context
                             // the next member.
                             ucret = new UyeAidatDereceUcret { Ucret = ucret.Ucret };
                             // Example with fee 1200 and date 10 March: monthly 200, and 6 − 3 = 3
-                            // months give 600. The daily share is 600 / 30 = 20, and 30 − 10 = 20
-                            // days give 400. Amount: 1000.
+                            // months give 600. The daily share is 200 / 30 ≈ 6.67, and 30 − 10 = 20
+                            // days give ≈ 133.33. Amount: 733.33.
                             if (birinciTaksit == true && model.TahakkukTarihi.Value.Month <= 6 && i == 0)
                             {
                                 double aylikUcret = ucret.Ucret / 6;
                                 int kacAy = 6 - model.TahakkukTarihi.Value.Month;
                                 double araAyUcret = kacAy * aylikUcret;
-                                double gunclukUcret = araAyUcret / 30;
+                                double gunclukUcret = aylikUcret / 30;
                                 // Day is at most 31, so kacGunVar is never below −1, and the clamp
                                 // turns the 31st into 1 day. The 30th gives 0 days.
                                 int kacGunVar = 30 - model.TahakkukTarihi.Value.Day;
@@ -483,11 +484,11 @@ namespace Alpha.UyeYonetim.Context
                                 else
                                 {
                                     // Second-half example with fee 1200 and date 10 September: 12
-                                    // − 9 = 3 months give 600. The daily share is 20, and 20 days
-                                    // give 400. Amount: 1000.
+                                    // − 9 = 3 months give 600. The daily share is ≈ 6.67, and 20
+                                    // days give ≈ 133.33. Amount: 733.33.
                                     kacAy = 12 - model.TahakkukTarihi.Value.Month;
                                     double araAyUcret = kacAy * aylikUcret;
-                                    double gunclukUcret = araAyUcret / 30;
+                                    double gunclukUcret = aylikUcret / 30;
                                     int kacGunVar = 30 - model.TahakkukTarihi.Value.Day;
                                     if (kacGunVar < 0) kacGunVar = 1;
                                     double buAykiGunlukUcret = kacGunVar * gunclukUcret;
@@ -572,6 +573,8 @@ namespace Alpha.UyeYonetim.Context
         public static async Task<List<TSqlExec>> AskidanFaaleDonusTSqlExecIzmir(this TahakkukTopluOlusturDto model, TokenInfo tokenInfo, TSqlContext dbcontext)
         {
             List<TSqlExec> sqlExec = new List<TSqlExec>();
+            // Accruals built in this call are not stored yet, so each new one counts on from them.
+            int yeniTahakkukSayisi = 0;
             List<UyeUyeTanim> uyeList = new List<UyeUyeTanim>();
 
             if (model.TumUyeler)
@@ -740,6 +743,7 @@ namespace Alpha.UyeYonetim.Context
                                 {
                                     tahakkukNo = "00000001";
                                 }
+                                tahakkukNo = (Int32.Parse(tahakkukNo) + yeniTahakkukSayisi++).ToString().PadLeft(8, '0');
                                 mesaj += " Eklendi.";
 
                                 var modelItem = new UyeAidatTahakkuk()
@@ -790,6 +794,8 @@ namespace Alpha.UyeYonetim.Context
         public static async Task<List<TSqlExec>> AskidanFaaleDonusTSqlExec(this TahakkukTopluOlusturDto model, TokenInfo tokenInfo, TSqlContext dbcontext)
         {
             List<TSqlExec> sqlExec = new List<TSqlExec>();
+            // Accruals built in this call are not stored yet, so each new one counts on from them.
+            int yeniTahakkukSayisi = 0;
             List<UyeUyeTanim> uyeList = new List<UyeUyeTanim>();
 
             if (model.TumUyeler)
@@ -958,6 +964,7 @@ namespace Alpha.UyeYonetim.Context
                                 {
                                     tahakkukNo = "00000001";
                                 }
+                                tahakkukNo = (Int32.Parse(tahakkukNo) + yeniTahakkukSayisi++).ToString().PadLeft(8, '0');
                                 mesaj += " Eklendi.";
 
                                 var modelItem = new UyeAidatTahakkuk()
@@ -1007,6 +1014,8 @@ namespace Alpha.UyeYonetim.Context
         {
 
             List<TSqlExec> sqlExec = new List<TSqlExec>();
+            // Accruals built in this call are not stored yet, so each new one counts on from them.
+            int yeniTahakkukSayisi = 0;
             List<UyeUyeTanim> uyeList = new List<UyeUyeTanim>();
 
             if (model.TumUyeler)
@@ -1102,6 +1111,7 @@ namespace Alpha.UyeYonetim.Context
                                     {
                                         tahakkukNo = "00000001";
                                     }
+                                    tahakkukNo = (Int32.Parse(tahakkukNo) + yeniTahakkukSayisi++).ToString().PadLeft(8, '0');
 
                                     var modelItem = new UyeAidatTahakkuk()
                                     {
@@ -1280,6 +1290,8 @@ namespace Alpha.UyeYonetim.Context
         {
 
             List<TSqlExec> sqlExec = new List<TSqlExec>();
+            // Accruals built in this call are not stored yet, so each new one counts on from them.
+            int yeniTahakkukSayisi = 0;
             List<UyeUyeTanim> uyeList = new List<UyeUyeTanim>();
 
             if (model.TumUyeler)
@@ -1371,6 +1383,7 @@ namespace Alpha.UyeYonetim.Context
                                     {
                                         tahakkukNo = "00000001";
                                     }
+                                    tahakkukNo = (Int32.Parse(tahakkukNo) + yeniTahakkukSayisi++).ToString().PadLeft(8, '0');
 
                                     var modelItem = new UyeAidatTahakkuk()
                                     {

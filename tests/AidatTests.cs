@@ -98,7 +98,7 @@ namespace Alpha.UyeYonetim.Context.Tests
             Assert.Equal(new[] { "001 - Firma 001  Derece : A Ücret : 1200  TahakkukTip : Taksit1  Eklendi.",
                 "002 - Firma 002  Derece : A Ücret : 1200  TahakkukTip : Taksit1  Eklendi." }, mesajlar);
             var satirlar = Tahakkuklar(db);
-            Assert.Equal(new[] { (u1, t1, "00000001", 1200d, new DateTime(2024, 3, 31)), (u2, t1, "00000001", 1200d, new DateTime(2024, 3, 31)) },
+            Assert.Equal(new[] { (u1, t1, "00000001", 1200d, new DateTime(2024, 3, 31)), (u2, t1, "00000002", 1200d, new DateTime(2024, 3, 31)) },
                 satirlar.Select(x => (x.SicilId, x.TahakkukTipId.Value, x.TahakkukNo, x.TahakkukTutari.Value, x.TahakkukTarihi.Value)));
             Assert.Equal(satirlar.Select(x => (x.Id, 5, 1200d)), Hareketler(db));
 
@@ -109,7 +109,8 @@ namespace Alpha.UyeYonetim.Context.Tests
 
             var yeni = Tahakkuklar(db).Skip(2).ToList();
             Assert.Equal(new[] { u1, u2, u3 }, yeni.Select(x => x.SicilId));
-            Assert.All(yeni, x => Assert.Equal((t2, "00000002", 500d, "Ek"), (x.TahakkukTipId.Value, x.TahakkukNo, x.TahakkukTutari.Value, x.TahakkukAciklama)));
+            Assert.Equal(new[] { "00000003", "00000004", "00000005" }, yeni.Select(x => x.TahakkukNo));
+            Assert.All(yeni, x => Assert.Equal((t2, 500d, "Ek"), (x.TahakkukTipId.Value, x.TahakkukTutari.Value, x.TahakkukAciklama)));
             Assert.Equal(5, db.Say("SELECT COUNT(*) FROM TblBBSUyeHareket WHERE IslemTipiId = 5 AND IslemId IN (SELECT Id FROM TblUyeAidatTahakkuk)"));
         }
 
@@ -124,10 +125,10 @@ namespace Alpha.UyeYonetim.Context.Tests
                 TahakkukTarihi = new DateTime(2024, 3, 10) }.ParcaliInsertTSqlExec(db.Token, db.Context);
 
             Assert.Equal(5, mesajlar.Count);
-            Assert.Equal("001 - Firma 001  Derece : A Ücret : 1000  Eklendi. Ücret : 1200  Eklendi.", mesajlar[1]);
+            Assert.Equal("001 - Firma 001  Derece : A Ücret : 733,33  Eklendi. Ücret : 1200  Eklendi.", mesajlar[1]);
             Assert.Equal("003 - Firma 003  Tanımlı Derece Bulunamadı Tanımlı Ücret Bulunamadı", mesajlar[4]);
             var satirlar = Tahakkuklar(db);
-            Assert.Equal(new[] { (u1, t1, 1000d, "00000001"), (u1, t2, 1200d, "00000002"), (u2, t1, 1000d, "00000003"), (u2, t2, 1200d, "00000004") },
+            Assert.Equal(new[] { (u1, t1, 733.33, "00000001"), (u1, t2, 1200d, "00000002"), (u2, t1, 733.33, "00000003"), (u2, t2, 1200d, "00000004") },
                 satirlar.Select(x => (x.SicilId, x.TahakkukTipId.Value, x.TahakkukTutari.Value, x.TahakkukNo)));
             Assert.Equal(new[] { new DateTime(2024, 3, 31), new DateTime(2024, 9, 30) }, satirlar.Take(2).Select(x => x.TahakkukTarihi.Value));
             Assert.Equal(satirlar.Select(x => (x.Id, 5, x.TahakkukTutari.Value)), Hareketler(db));
@@ -148,8 +149,8 @@ namespace Alpha.UyeYonetim.Context.Tests
             await db.Calistir(komutlar);
 
             var satirlar = Tahakkuklar(db);
-            Assert.Equal(new[] { (u1, t1, taksit1), (u1, t2, 1200d), (u2, t1, taksit1), (u2, t2, 1200d) },
-                satirlar.Select(x => (x.SicilId, x.TahakkukTipId.Value, x.TahakkukTutari.Value)));
+            Assert.Equal(new[] { (u1, t1, taksit1, "00000001"), (u1, t2, 1200d, "00000002"), (u2, t1, taksit1, "00000003"), (u2, t2, 1200d, "00000004") },
+                satirlar.Select(x => (x.SicilId, x.TahakkukTipId.Value, x.TahakkukTutari.Value, x.TahakkukNo)));
             Assert.Equal(new[] { "Yıllık Aidat Ücreti 1. Taksit", "Yıllık Aidat Ücreti 2. Taksit" }, satirlar.Take(2).Select(x => x.TahakkukAciklama));
             Assert.Equal(satirlar.Select(x => (x.Id, 5, x.TahakkukTutari.Value)), Hareketler(db));
         }
@@ -231,6 +232,12 @@ namespace Alpha.UyeYonetim.Context.Tests
             Assert.Contains("1.Taksit İçin Tanımlı Ücret Bulunamadı", mesajlar[0]);
             var yeni = Tahakkuklar(db)[1];
             Assert.Equal((u2, t2, 600d), (yeni.SicilId, yeni.TahakkukTipId.Value, yeni.TahakkukTutari.Value));
+
+            // A request with a date and no type, run again, finds the accrual it stored with a null type.
+            var istek = new TahakkukTopluOlusturDto { SicilNoList = Secili(u2), Yil = 2025, TahakkukTutari = 300, TahakkukTarihi = new DateTime(2025, 5, 1) };
+            await istek.InsertTSqlExec(db.Token, db.Context);
+            Assert.EndsWith("Zaten Eklenmiştir.", Assert.Single(await istek.InsertTSqlExec(db.Token, db.Context)));
+            Assert.Single(Tahakkuklar(db), x => x.Yil == 2025);
         }
 
         [Theory]
@@ -252,8 +259,8 @@ namespace Alpha.UyeYonetim.Context.Tests
 
         [Theory]
         [InlineData(5, 31, 206.67, 1200d)]   // first half: 1 month (200) + the 31st as one day (6.67)
-        [InlineData(9, 10, null, 1000d)]     // second half: 3 months (600) + 20 days (400), no Taksit1
-        [InlineData(10, 31, null, 413.33)]   // second half: 2 months (400) + the 31st as one day (13.33)
+        [InlineData(9, 10, null, 733.33)]    // second half: 3 months (600) + 20 days of one month's fee (133.33), no Taksit1
+        [InlineData(10, 31, null, 406.67)]   // second half: 2 months (400) + the 31st as one day (6.67)
         public async Task ParcaliInsertTSqlExec_ProratesTheInstallmentsByDate(int ay, int gun, double? taksit1, double taksit2)
         {
             using var db = new Veritabani();
@@ -280,15 +287,18 @@ namespace Alpha.UyeYonetim.Context.Tests
             long p1 = Tahakkuk(db, odeyen, t1, 1200, odendi: 1), p2 = Tahakkuk(db, odeyen, t2, 1200);
             long u1 = Tahakkuk(db, odemeyen, t1, 1200), u2 = Tahakkuk(db, odemeyen, t2, 1200);
             db.Ekle("TblBBSUyeHareket", new { IslemId = u2, IslemTipiId = 6, Tutar = 40d });
+            long yeni1 = Uye(db, "003", derece), yeni2 = Uye(db, "004", derece);
 
-            var model = new TahakkukTopluOlusturDto { SicilNoList = Secili(odeyen, odemeyen), Yil = 2024, TahakkukTarihi = new DateTime(2024, 3, 15) };
+            var model = new TahakkukTopluOlusturDto { SicilNoList = Secili(odeyen, odemeyen, yeni1, yeni2), Yil = 2024, TahakkukTarihi = new DateTime(2024, 3, 15) };
             await db.Calistir(izmir ? await model.FaaldenAskiyaDonusTSqlExecIzmir(db.Token, db.Context) : await model.FaaldenAskiyaDonusTSqlExec(db.Token, db.Context));
 
             var satirlar = Tahakkuklar(db);
             Assert.Equal(new[] { (p1, 1200d, 2024, true), (u1, 600d, 2024, false) },
-                satirlar.Select(x => (x.Id, x.TahakkukTutari.Value, x.Yil, x.OdemeDurumu.GetValueOrDefault())));
+                satirlar.Take(2).Select(x => (x.Id, x.TahakkukTutari.Value, x.Yil, x.OdemeDurumu.GetValueOrDefault())));
             Assert.Equal(new DateTime(2024, 3, 31), satirlar[1].ParcalanmaTarihi);
-            Assert.Equal(new[] { (p1, 5, 1200d), (u1, 5, 600d) }, Hareketler(db));
+            // Members with no Taksit1 get one each, under a number of its own.
+            Assert.Equal(new[] { (yeni1, 600d, "00000005"), (yeni2, 600d, "00000006") }, satirlar.Skip(2).Select(x => (x.SicilId, x.TahakkukTutari.Value, x.TahakkukNo)));
+            Assert.Equal(satirlar.Select(x => (x.Id, 5, x.TahakkukTutari.Value)), Hareketler(db));
         }
 
         [Theory]
@@ -307,7 +317,7 @@ namespace Alpha.UyeYonetim.Context.Tests
         }
 
         [Fact]
-        public async Task GetUpdateCommand_InsertsMissingLedgerRows()
+        public async Task GetUpdateCommand_InsertsMissingLedgerRows_AndRemovesAZeroedLateFee()
         {
             using var db = new Veritabani();
             long id = db.Ekle("TblUyeAidatTahakkuk", new { TahakkukNo = "00000005", SicilId = 4, Yil = 2024, TahakkukTutari = 100d });
@@ -318,6 +328,11 @@ namespace Alpha.UyeYonetim.Context.Tests
 
             Assert.Equal(1200.456, Assert.Single(Tahakkuklar(db)).TahakkukTutari);
             Assert.Equal(new[] { (id, 5, 1200.46), (id, 6, 30d), (id + 1, 5, 20d) }, Hareketler(db));
+
+            // A late fee set back to zero removes its ledger row.
+            tahakkuk.GecikmeTutari = 0;
+            await db.Calistir(await db.Context.GetUpdateCommand(tahakkuk, db.Token));
+            Assert.Equal(new[] { (id, 5, 1200.46), (id + 1, 5, 20d) }, Hareketler(db));
         }
     }
 }

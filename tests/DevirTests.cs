@@ -80,6 +80,8 @@ namespace Alpha.UyeYonetim.Context.Tests
             {
                 $"12/{devir.Id}/300/1", $"12/{devir.Id}/301/2", Baskasi, "16/31/202/2", "17/11/201/0", "18/21/201/4", "19/42/203/3", "21/52/204/5"
             }, Hareketler(db));
+            // The employer row's movement carries the registration date, as on create.
+            Assert.Equal(1, db.Say("SELECT COUNT(*) FROM TblBBSStockHareket WHERE IslemTipiId = 16 AND Tarih = @TescilTarihi", new { devir.TescilTarihi }));
 
             // A second update rewrites the stored movements rather than adding them again.
             await db.Calistir(await devir.TescilDevirStokHareketGuncelle(db.Token, db.Context));
@@ -137,6 +139,7 @@ namespace Alpha.UyeYonetim.Context.Tests
             foreach (var tip in new[] { "B", "Z", "S" })
                 db.Ekle("TblBBSStockHareket", new { IslemId = devir.Id, IslemDetayId = devir.Id, IslemTipiId = 2, StockId = 100, Miktar = 7.0, Tip = tip });
             db.Ekle("TblBBSUyeHareket", new { IslemId = devir.Id, IslemDetayId = devir.Id, IslemTipiId = (int)Tipler.Borclandirma, Tutar = 1.5, Tip = "B" });
+            db.Ekle("TblBBSUyeHareket", new { IslemId = devir.Id, IslemDetayId = devir.Id, IslemTipiId = (int)Tipler.Borclandirma2, Tutar = 1.5, Tip = "B" });
             long baskaDevir = db.Ekle("TblTescilDevir", new { StockId = 100, Tip = "Z" });
             long baskaHareket = db.Ekle("TblBBSStockHareket", new { IslemId = baskaDevir, IslemDetayId = baskaDevir, IslemTipiId = 2, StockId = 100, Tip = "Z" });
             long baskaBorc = db.Ekle("TblBBSUyeHareket", new { IslemId = baskaDevir, IslemDetayId = baskaDevir, IslemTipiId = (int)Tipler.Borclandirma, Tip = "B" });
